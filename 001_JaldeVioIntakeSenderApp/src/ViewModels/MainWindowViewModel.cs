@@ -528,7 +528,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         return trimmed.Length >= 6 && trimmed.Length <= 320 && at > 0 && trimmed.LastIndexOf('.') > at + 1 && !trimmed.Contains(' ');
     }
 
-    private static string FormatBytes(long bytes)
+    internal static string FormatBytes(long bytes)
     {
         string[] suffixes = ["B", "KB", "MB", "GB", "TB"];
         var value = (double)Math.Max(0, bytes);

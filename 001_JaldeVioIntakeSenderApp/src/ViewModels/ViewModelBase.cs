@@ -1,0 +1,7 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+
+namespace JaldeVio.IntakeSender.App.ViewModels;
+
+public abstract class ViewModelBase : ObservableObject
+{
+}
