@@ -25,6 +25,8 @@ internal sealed class FlexibleListJsonConverterFactory : JsonConverterFactory
 
     private sealed class FlexibleListJsonConverter<T> : JsonConverter<List<T>>
     {
+        public override bool HandleNull => true;
+
         public override List<T> Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
         {
             using var document = JsonDocument.ParseValue(ref reader);

@@ -109,9 +109,11 @@ public sealed class CoreTests
         var wrapped = JsonSerializer.Deserialize<IntakeSenderOptionsResponse>(
             """{"groups":{"data":{"$values":[{"name":"A","members":{"items":["a@example.com"]}},null]}}}""", IntakeSenderApiService.JsonOptions)!;
         var other = JsonSerializer.Deserialize<IntakeSenderOptionsResponse>("""{"groups":{"total":3}}""", IntakeSenderApiService.JsonOptions)!;
+        var missing = JsonSerializer.Deserialize<IntakeSenderOptionsResponse>("""{"groups":null}""", IntakeSenderApiService.JsonOptions)!;
 
         Assert.Equal("a@example.com", Assert.Single(Assert.Single(wrapped.Groups).Members));
         Assert.Empty(other.Groups);
+        Assert.Empty(missing.Groups);
     }
 
     private static byte[] Bytes(JsonElement element, string name) => Convert.FromBase64String(element.GetProperty(name).GetString()!);
