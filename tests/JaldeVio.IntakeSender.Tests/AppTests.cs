@@ -151,6 +151,8 @@ public sealed class AppTests
         viewModel.AddFiles([server.WriteFile("a.txt", "one"), server.WriteFile(Path.Combine("other", "A.TXT"), "two")]);
         viewModel.EndToEndEncrypted = false;
         viewModel.EmailAddresses = "anna@example.com";
+        var tempRoot = Path.Combine(Path.GetTempPath(), "Drasarix Sender");
+        var foldersBefore = Directory.Exists(tempRoot) ? Directory.GetDirectories(tempRoot) : [];
 
         await viewModel.SendCommand.ExecuteAsync(null);
 
@@ -158,7 +160,8 @@ public sealed class AppTests
         var archiveName = mail.GetProperty("fileName").GetString()!;
         using var archive = new ZipArchive(new MemoryStream(stored));
         Assert.Equal(["a.txt", "A (2).TXT"], archive.Entries.Select(entry => entry.FullName));
-        Assert.Empty(Directory.GetFiles(Path.Combine(Path.GetTempPath(), "Drasarix Sender"), archiveName, SearchOption.AllDirectories));
+        Assert.Empty(Directory.GetFiles(tempRoot, archiveName, SearchOption.AllDirectories));
+        Assert.Empty(Directory.GetDirectories(tempRoot).Except(foldersBefore));
     }
 
     [AvaloniaFact]

@@ -483,7 +483,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
     private static void TryDeleteFile(string path)
     {
-        try { File.Delete(path); }
+        // An archive sits alone in its per-send folder, so the emptied folder goes with it.
+        try { File.Delete(path); Directory.Delete(Path.GetDirectoryName(path)!); }
         catch { }
     }
 
